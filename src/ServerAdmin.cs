@@ -24,6 +24,7 @@ public static class ServerAdmin
             System.Threading.Thread.Sleep(1000);
             var now = DateTime.Now;
             var span = now - _lastSaveTime;
+            if (span.TotalHours >= RestartInterval)
             {
                 _lastSaveTime = now;
                 _process.Kill();
