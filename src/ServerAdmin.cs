@@ -27,7 +27,12 @@ public static class ServerAdmin
             if (span.TotalHours >= RestartInterval)
             {
                 _lastSaveTime = now;
-                _process.Kill();
+                // The server may have quit on its own since it was started, and Kill throws on a
+                // process that has exited.
+                if (!_process.HasExited)
+                {
+                    _process.Kill();
+                }
                 _process.Dispose();
                 // The pause after Kill gives the server time to release its save files before git
                 // reads them.
@@ -78,6 +83,7 @@ public static class ServerAdmin
         var error = gitProcess.StandardError.ReadToEnd();
         output = standardOutput.Result + error;
         gitProcess.WaitForExit();
+        gitProcess.Dispose();
         // Any text on stderr yields false even if git succeeded, and the output always holds both
         // streams.
         if (!string.IsNullOrEmpty(error))

@@ -14,10 +14,23 @@ public class ServerAdminTests
     [Fact]
     public void StartsTheServerAndBacksUpTheSavesOnce()
     {
-        // ServerFileName is relative to the saves repository: the stand-in goes in beside it.
+        BackUpOnce(File.ReadAllText(Path.Combine(Root, "stubs", Server)));
+    }
+
+    [Fact]
+    public void BacksUpAndRestartsWhenTheServerHasQuitBeforeTheBackup()
+    {
+        // A server that passes the start check, then quits before the first backup a second later.
+        BackUpOnce("#!/bin/sh\necho \"$*\" >> ServerSave.txt\nsleep 0.3\n");
+    }
+
+    private static void BackUpOnce(string server)
+    {
+        // ServerFileName is relative to the saves repository: the server goes in beside it.
         var dir = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(dir, "Binaries/Win64"));
-        File.Copy(Path.Combine(Root, "stubs", Server), Path.Combine(dir, Server));
+        File.WriteAllText(Path.Combine(dir, Server), server);
+        File.SetUnixFileMode(Path.Combine(dir, Server), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var saves = Directory.CreateDirectory(Path.Combine(dir, "Saves/World")).Parent.FullName;
         Git(saves, "init -q");
         Git(saves, "config user.name Test");
