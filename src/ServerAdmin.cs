@@ -45,7 +45,7 @@ public static class ServerAdmin
                 Console.WriteLine(output);
                 Console.WriteLine("@@@@@@@@@@@@@@@@@@@@@");
                 // The commit message is the local time, e.g. "2024-01-24 13:05:00".
-                CreateProcess("git", "commit -m \"" + $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}" + "\"", out output);
+                CreateProcess("git", $"commit -m \"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\"", out output);
                 Console.WriteLine();
                 Console.WriteLine(output);
                 Console.WriteLine();
